@@ -1,8 +1,7 @@
 using System;
-using System.IO;
 using System.Web;
-using System.Web.UI;
 using Microsoft.SharePoint;
+using SharePoint.Accelerators.Lists.SearchSuggest.SearchSuggestWebPart.Example;
 using Xunit;
 
 namespace SharePoint.Accelerators.Lists.SearchSuggest.SearchSuggestWebPart.Tests;
@@ -22,20 +21,6 @@ public class SearchSuggestWebPartTests
         return web;
     }
 
-    // Renders the part's child controls, as SharePoint's chrome does with a part's contents;
-    // FindControl makes the part create them.
-    private static string Render(SearchSuggestWebPart part)
-    {
-        part.FindControl("tags");
-        var text = new StringWriter();
-        var writer = new HtmlTextWriter(text);
-        foreach (Control control in part.Controls)
-        {
-            control.RenderControl(writer);
-        }
-        return text.ToString();
-    }
-
     private static string Js(string value) => HttpUtility.JavaScriptStringEncode(value);
 
     [Fact]
@@ -44,7 +29,7 @@ public class SearchSuggestWebPartTests
         UseSite("/sites/team");
         var part = new SearchSuggestWebPart { ListName = "Tasks", QueryFields = "Title; Body; Customer", DisplayFieldsFormat = "[Title]: [Body]" };
 
-        var html = Render(part);
+        var html = Program.Render(part);
 
         Assert.True(html.IndexOf("var targetList = 'Tasks';") < html.IndexOf("<script type=\"text/javascript\" src=\"/sites/team/JQuery/jquery-1.7.1.min.js\">"));
         Assert.Contains("src=\"/sites/team/JQuery/jquery-ui-1.8.17.custom.min.js\"", html);
@@ -62,7 +47,7 @@ public class SearchSuggestWebPartTests
         Assert.DoesNotContain("SP.UI.Status.addStatus", html);
 
         UseSite("/");
-        html = Render(new SearchSuggestWebPart { ListName = "Tasks" });
+        html = Program.Render(new SearchSuggestWebPart { ListName = "Tasks" });
 
         Assert.Contains("src=\"/JQuery/jquery-1.7.1.min.js\"", html);
         Assert.DoesNotContain("//JQuery/", html);
@@ -78,7 +63,7 @@ public class SearchSuggestWebPartTests
         part.ListName = "No such list";
         Assert.Equal("", part.ListName);
 
-        var html = Render(part);
+        var html = Program.Render(part);
         Assert.Contains("id=\"tags\" disabled='disabled'>", html);
         Assert.Contains("<div style=\"color:red\">Please enter a list name (via Edit Web Part pane)!</div>", html);
     }
@@ -87,13 +72,13 @@ public class SearchSuggestWebPartTests
     public void TurnsErrorsIntoStatusMessages()
     {
         UseSite("/");
-        var html = Render(new SearchSuggestWebPart { ListName = "Tasks", QueryFields = "Title;Missing" });
+        var html = Program.Render(new SearchSuggestWebPart { ListName = "Tasks", QueryFields = "Title;Missing" });
 
         var fallback = "<Contains><FieldRef Name=\"Title\" /><Value Type=\"Text\">{0}</Value></Contains>";
         Assert.Contains($"var camlQuery = '{Js(fallback)}';", html);
         Assert.Contains("SP.UI.Status.addStatus(\"Search AutoComplete for Lists\", \"This list has no field named Missing.\", true);", html);
 
-        html = Render(new SearchSuggestWebPart { ListName = "Tasks", DisplayFieldsFormat = null });
+        html = Program.Render(new SearchSuggestWebPart { ListName = "Tasks", DisplayFieldsFormat = null });
 
         Assert.Contains("ExecuteOrDelayUntilScriptLoaded(ShowNotification, \"sp.js\");", html);
         Assert.Contains($"SP.UI.Status.addStatus(\"Search AutoComplete for Lists\", \"{Js(new ArgumentNullException("input").Message)}\", true);", html);
