@@ -21,7 +21,7 @@ public class SearchSuggestWebPart : WebPart
     private string _searchSuggestPath = "{0}/JQuery/SearchSuggest.js";
     private string _cssFile = "{0}/JQuery/CSS/ui-lightness/jquery-ui-1.8.17.custom.css";
     private string _listName = "";
-    private string _displayFields = "Result: [Title]";
+    private string _displayFieldsFormat = "Result: [Title]";
     private string _queryFields = "Title";
     private string _searchLabel = "Search for: ";
     private string _textBoxWidth = "300px"; 
@@ -88,8 +88,8 @@ public class SearchSuggestWebPart : WebPart
     [WebDescription("Format output search results. Each field should be in square brackets.")]
     public string DisplayFieldsFormat
     {
-        get { return _displayFields; }
-        set { _displayFields = value; }
+        get { return _displayFieldsFormat; }
+        set { _displayFieldsFormat = value; }
     }
 
     /// <summary>
@@ -186,13 +186,13 @@ public class SearchSuggestWebPart : WebPart
     {
         try
         {
-            var webapp = SPContext.Current.Web.ServerRelativeUrl;
+            var webUrl = SPContext.Current.Web.ServerRelativeUrl;
 
             // On a root site, "/" becomes "" so that "{0}/JQuery/..." yields "/JQuery/..." and not
             // "//JQuery/...", which a browser reads as a protocol-relative host.
-            if (webapp == "/")
+            if (webUrl == "/")
             {
-                webapp = "";
+                webUrl = "";
             }
 
             // Set List Name
@@ -204,18 +204,18 @@ public class SearchSuggestWebPart : WebPart
 
             var jq = new HtmlGenericControl("script");
             jq.Attributes.Add("type", "text/javascript");
-            jq.Attributes.Add("src", string.Format(JQueryPath, webapp));
+            jq.Attributes.Add("src", string.Format(JQueryPath, webUrl));
             Controls.Add(jq);
 
             var jqui = new HtmlGenericControl("script");
             jqui.Attributes.Add("type", "text/javascript");
-            jqui.Attributes.Add("src", string.Format(JQueryUIPath, webapp));
+            jqui.Attributes.Add("src", string.Format(JQueryUIPath, webUrl));
             Controls.Add(jqui);
 
             var css = new HtmlGenericControl("LINK");
             css.Attributes.Add("rel", "stylesheet");
             css.Attributes.Add("type", "text/css");
-            css.Attributes.Add("href", string.Format(CssFile, webapp));
+            css.Attributes.Add("href", string.Format(CssFile, webUrl));
             Controls.Add(css);
 
             var disabled = "disabled='disabled'";
@@ -262,7 +262,7 @@ public class SearchSuggestWebPart : WebPart
             // reads.
             var ss = new HtmlGenericControl("script");
             ss.Attributes.Add("type", "text/javascript");
-            ss.Attributes.Add("src", string.Format(SearchSuggestPath, webapp));
+            ss.Attributes.Add("src", string.Format(SearchSuggestPath, webUrl));
             Controls.Add(ss);
         }
         catch (Exception ex)
@@ -283,12 +283,12 @@ public class SearchSuggestWebPart : WebPart
         base.RenderContents(writer);
     }
 
-    private string[] GetFormatFields(string FieldList)
+    private string[] GetFormatFields(string FieldsFormat)
     {
         // The non-greedy match stops at the first "]". "[Title] by [Author]" gives {"Title",
         // "Author"}, and text without brackets gives an empty array.
         var expression = "\\[(.*?)\\]";
-        var mc = Regex.Matches(FieldList, expression);
+        var mc = Regex.Matches(FieldsFormat, expression);
         var ret = new string[mc.Count];
         var i = 0;
         foreach (Match m in mc)
@@ -375,10 +375,10 @@ public class SearchSuggestWebPart : WebPart
         return sFieldsList.ToString();
     }
 
-    private string GenerateArgumentList(string FieldsList)
+    private string GenerateArgumentList(string FieldsFormat)
     {
-        var sFields = GetFormatFields(FieldsList);
-        var sAdapted = FieldsList;
+        var sFields = GetFormatFields(FieldsFormat);
+        var sAdapted = FieldsFormat;
         var sArgs = new StringBuilder();
 
         var par = 0;
