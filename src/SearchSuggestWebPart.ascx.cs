@@ -313,7 +313,6 @@ public class SearchSuggestWebPart : WebPart
         string sRet;
         try
         {
-            var web = SPContext.Current.Web;
             var list = SPContext.Current.Web.Lists[ListName];
             var sCamlFields = "";
             foreach (var internalField in FieldsList)
