@@ -8,7 +8,7 @@ namespace SharePoint.Accelerators.Lists.SearchSuggest.SearchSuggestWebPart.Tests
 
 public class SearchSuggestWebPartTests
 {
-    // The host's part: a site with one list "Tasks" (Title, Body, Customer) becomes the current context.
+    // As the host does: a site with one list "Tasks" (Title, Body, Customer) becomes the current context.
     private static SPWeb UseSite(string url)
     {
         var web = new SPWeb { ServerRelativeUrl = url };
